@@ -705,7 +705,7 @@ internal sealed class OrbitLocalLibrary : Form
             throw new InvalidOperationException("Invalid Orbit server address.");
         string normalized = uri.GetLeftPart(UriPartial.Authority);
         // The deliberate default TLS origin; other origins must pass the local checks below.
-        if (string.Equals(normalized, "https://media-host.example",
+        if (string.Equals(normalized, "https://home-server.example",
             StringComparison.OrdinalIgnoreCase)) return normalized;
         if (uri.Scheme != "http") throw new InvalidOperationException("Invalid Orbit server address.");
         string connection = Path.Combine(DirectoryPath, "connection.txt");
