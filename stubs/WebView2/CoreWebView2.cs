@@ -120,7 +120,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         public string Uri { get; internal set; }
         public ulong NavigationId { get; internal set; }
-        public bool IsUserInitiated { get; internal set; }
+        public bool IsUserInitiated { get; }
         public bool Cancel { get; set; }
     }
 

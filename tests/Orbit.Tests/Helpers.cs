@@ -64,8 +64,7 @@ internal static class Helpers
     // backslashes on PATH, then runs the file with them turned into slashes.
     internal static string PowerShell(string folder)
     {
-        File.WriteAllText(Path.Combine(folder, "WindowsPowerShell\\v1.0\\powershell.exe"), "");
-        Process.Start("chmod", "+x \"" + Path.Combine(folder, "WindowsPowerShell\\v1.0\\powershell.exe") + "\"").WaitForExit();
+        Script(Path.Combine(folder, "WindowsPowerShell\\v1.0\\powershell.exe"));
         return Script(Path.Combine(folder, "WindowsPowerShell", "v1.0", "powershell.exe"));
     }
 

@@ -37,14 +37,16 @@ public class SetupTests
         Assert.Matches("^[a-f0-9]{64}$", connection[1]);
     }
 
-    private static string InstallClient(string server, bool newerClientOnServer)
+    // An installed client that differs from this build, and the version the server offers for this build.
+    private static string InstallClientAndOffer(Server server, bool newer)
     {
-        Helpers.ResetData(server);
+        Helpers.ResetData(server.Url);
         string client = Path.Combine(Helpers.Data, "OrbitClient.exe");
         File.Copy(Helpers.Exe, client);
         File.AppendAllText(client, "installed");
         string version = FileVersionInfo.GetVersionInfo(Helpers.Exe).ProductVersion;
-        return (long.Parse(version) + (newerClientOnServer ? 1 : 0)).ToString();
+        server.File("api/desktop/version", (long.Parse(version) + (newer ? 1 : 0)).ToString());
+        return client;
     }
 
     [Fact]
@@ -52,7 +54,7 @@ public class SetupTests
     {
         using (var server = new Server())
         {
-            server.File("api/desktop/version", InstallClient(server.Url, true));
+            InstallClientAndOffer(server, true);
             File.Copy(Helpers.Exe, Path.Combine(server.Folder, "api/desktop/OrbitClient.exe"));
             File.Copy(Helpers.Exe, Path.Combine(Helpers.Data, "OrbitLauncher.exe"));
             string bin = Helpers.NewFolder();
@@ -72,8 +74,7 @@ public class SetupTests
     {
         using (var server = new Server())
         {
-            server.File("api/desktop/version", InstallClient(server.Url, false));
-            string client = Path.Combine(Helpers.Data, "OrbitClient.exe");
+            string client = InstallClientAndOffer(server, false);
             byte[] installed = File.ReadAllBytes(client);
             bool stopped = false;
             OrbitUpdater.CheckAndInstall(server.Url, client, () => stopped = true);
@@ -89,8 +90,9 @@ public class SetupTests
         Helpers.ResetData("http://127.0.0.1:8765");
         string client = Path.Combine(Helpers.Data, "OrbitClient.exe");
         File.Copy(Helpers.Exe, client);
-        string shell = Helpers.PowerShell(Helpers.NewFolder());
-        Assert.Equal(0, Helpers.Run(client, "--run-client", Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(shell)))));
+        string bin = Helpers.NewFolder();
+        string shell = Helpers.PowerShell(bin);
+        Assert.Equal(0, Helpers.Run(client, "--run-client", bin));
         Assert.Equal(new[] { "-NoProfile", "-STA", "-WindowStyle", "Hidden", "-ExecutionPolicy", "Bypass", "-File", Path.Combine(Helpers.Data, "desktop.ps1"),
             "-DataDir", Helpers.Data, "-Url", "http://127.0.0.1:8765", "-ClientToken", Helpers.Token }, Helpers.Arguments(shell));
         Assert.Equal(File.ReadAllBytes(Helpers.Exe), File.ReadAllBytes(Path.Combine(Helpers.Data, "OrbitLauncher.exe")));
