@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 
 // Replaces the installed client with the build the Orbit server offers, when that build is newer.
+// The build is trusted as the configured server's own: client builds are unsigned and the update calls carry no hash.
 internal static class OrbitUpdater
 {
     internal static void CheckAndInstall(string server, string launcher, Action stop)
