@@ -21,7 +21,7 @@ sealed class OrbitSetup : Form
     private const string LinkName = "Orbit Desktop App.lnk";
     private static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OrbitDesktop");
     private static readonly string Config = Path.Combine(Folder, "connection.txt");
-    private static readonly string Launcher = Path.Combine(Folder, "OrbitClient.exe");
+    private static readonly string Client = Path.Combine(Folder, "OrbitClient.exe");
     private static readonly string Updater = Path.Combine(Folder, "OrbitLauncher.exe");
     private readonly CheckBox startup = new CheckBox();
 
@@ -91,7 +91,7 @@ sealed class OrbitSetup : Form
             Application.SetCompatibleTextRenderingDefault(false);
             string executable = Assembly.GetExecutingAssembly().Location;
             string identity = Path.GetFileNameWithoutExtension(executable);
-            if (args.Length == 1 && args[0] == "--refresh-client" && executable.Equals(Launcher, StringComparison.OrdinalIgnoreCase))
+            if (args.Length == 1 && args[0] == "--refresh-client" && executable.Equals(Client, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -117,7 +117,7 @@ sealed class OrbitSetup : Form
                         {
                             string server = ServerAddress(connection[0]);
                             if (desktop) SynchronizeUpdater();
-                            if (updater && File.Exists(Launcher))
+                            if (updater && File.Exists(Client))
                             {
                                 LaunchWithUpdate(server);
                                 return;
@@ -323,7 +323,7 @@ sealed class OrbitSetup : Form
         using (process)
         {
             if (process.HasExited) continue;
-            try { if (!process.MainModule.FileName.Equals(Launcher, StringComparison.OrdinalIgnoreCase)) continue; }
+            try { if (!process.MainModule.FileName.Equals(Client, StringComparison.OrdinalIgnoreCase)) continue; }
             catch (Win32Exception) { continue; }
             catch (InvalidOperationException) { continue; }
             int remaining = Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds);
@@ -341,7 +341,7 @@ sealed class OrbitSetup : Form
             if (!owns) return;
             try
             {
-                try { OrbitUpdater.CheckAndInstall(server, Launcher, StopInstalledClient); }
+                try { OrbitUpdater.CheckAndInstall(server, Client, StopInstalledClient); }
                 catch (Exception ex)
                 {
                     try { File.WriteAllText(Path.Combine(Folder, "update-status.txt"), ex.Message); }
@@ -352,7 +352,7 @@ sealed class OrbitSetup : Form
                 {
                     using (open) open.Set();
                 }
-                else StartDesktop(Launcher, "--run-client", Folder);
+                else StartDesktop(Client, "--run-client", Folder);
             }
             finally { check.ReleaseMutex(); }
         }
@@ -362,8 +362,8 @@ sealed class OrbitSetup : Form
     {
         Directory.CreateDirectory(Folder);
         string single = Assembly.GetExecutingAssembly().Location;
-        if (!String.Equals(single, Launcher, StringComparison.OrdinalIgnoreCase)) File.Copy(single, Launcher, true);
-        OrbitLocalLibrary.Register(Launcher);
+        if (!String.Equals(single, Client, StringComparison.OrdinalIgnoreCase)) File.Copy(single, Client, true);
+        OrbitLocalLibrary.Register(Client);
         string[] bundled = new string[] {"desktop.ps1", "orbit.ico", "orbit-notification.wav"};
         foreach (string name in bundled)
         using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
@@ -372,7 +372,7 @@ sealed class OrbitSetup : Form
 
     private static void StartConfiguredClient(string server, string token)
     {
-        if (!File.Exists(Launcher) || !File.Exists(Path.Combine(Folder, "desktop.ps1"))) InstallClientFiles();
+        if (!File.Exists(Client) || !File.Exists(Path.Combine(Folder, "desktop.ps1"))) InstallClientFiles();
         string shell = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
         string arguments = "-NoProfile -STA -WindowStyle Hidden -ExecutionPolicy Bypass -File " + Quote(Path.Combine(Folder, "desktop.ps1")) + " -DataDir " + Quote(Folder) + " -Url " + Quote(server) + " -ClientToken " + token;
         StartDesktop(shell, arguments, Folder);

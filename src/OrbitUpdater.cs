@@ -7,7 +7,7 @@ using System.Net;
 // The build is trusted as the configured server's own: client builds are unsigned and the update calls carry no hash.
 internal static class OrbitUpdater
 {
-    internal static void CheckAndInstall(string server, string launcher, Action stop)
+    internal static void CheckAndInstall(string server, string client, Action stop)
     {
         long offered, installed;
         using (WebResponse response = Request(server + "/api/desktop/version"))
@@ -15,16 +15,16 @@ internal static class OrbitUpdater
         {
             if (!long.TryParse(reader.ReadToEnd().Trim(), out offered)) throw new InvalidDataException("The Orbit server sent an invalid client version.");
         }
-        if (long.TryParse(FileVersionInfo.GetVersionInfo(launcher).ProductVersion, out installed) && installed >= offered) return;
-        string download = launcher + "." + Guid.NewGuid().ToString("N");
+        if (long.TryParse(FileVersionInfo.GetVersionInfo(client).ProductVersion, out installed) && installed >= offered) return;
+        string download = client + "." + Guid.NewGuid().ToString("N");
         try
         {
             using (WebResponse response = Request(server + "/api/desktop/OrbitClient.exe"))
             using (Stream source = response.GetResponseStream())
             using (FileStream destination = File.Create(download)) source.CopyTo(destination);
             stop();
-            File.Copy(download, launcher, true);
-            using (Process refresh = Process.Start(new ProcessStartInfo(launcher, "--refresh-client") { UseShellExecute = false, CreateNoWindow = true }))
+            File.Copy(download, client, true);
+            using (Process refresh = Process.Start(new ProcessStartInfo(client, "--refresh-client") { UseShellExecute = false, CreateNoWindow = true }))
             {
                 refresh.WaitForExit();
                 if (refresh.ExitCode != 0) throw new InvalidOperationException("The updated Orbit Client could not install its files.");
