@@ -50,7 +50,7 @@ internal sealed class OrbitStandaloneWindow : Form
 
         int cornerPreference = 2;
         int captionColor = ColorTranslator.ToWin32(TopbarColor);
-        int borderColor = ColorTranslator.ToWin32(Color.FromArgb(16, 13, 22));
+        int borderColor = ColorTranslator.ToWin32(TopbarColor);
         int textColor = ColorTranslator.ToWin32(Color.FromArgb(226, 222, 235));
         DwmSetWindowAttribute(Handle, 33, ref cornerPreference, sizeof(int));
         DwmSetWindowAttribute(Handle, 34, ref captionColor, sizeof(int));

@@ -220,8 +220,8 @@ sealed class OrbitSetup : Form
 
     private static void SynchronizeUpdater()
     {
-        long required;
-        if (File.Exists(Updater) && long.TryParse(FileVersionInfo.GetVersionInfo(Updater).ProductVersion, out required) && required >= long.Parse("20261111022126104")) return;
+        long installed;
+        if (File.Exists(Updater) && long.TryParse(FileVersionInfo.GetVersionInfo(Updater).ProductVersion, out installed) && installed >= 20261111022126104) return;
         for (int attempt = 0; attempt < 30; attempt++)
         {
             try { File.Copy(Assembly.GetExecutingAssembly().Location, Updater, true); return; }
@@ -317,7 +317,7 @@ sealed class OrbitSetup : Form
             if (closed) instance.ReleaseMutex();
             else throw new IOException("Orbit Client is still closing.");
         }
-        finally { if (instance != null) ((IDisposable)instance).Dispose(); }
+        finally { if (instance != null) instance.Dispose(); }
         DateTime until = DateTime.UtcNow.AddSeconds(5);
         foreach (Process process in Process.GetProcessesByName("OrbitClient"))
         using (process)
