@@ -116,29 +116,29 @@ internal sealed class SteamFamilyImport : Form
                 return { steamId: typeof steamId === 'string' ? steamId : '', token: store.webapi_token };
             })()";
             string json = await web.ExecuteScriptAsync(script);
-                    Dictionary<string, object> token = Json().DeserializeObject(json) as Dictionary<string, object>;
-                    if (token == null || Field(token, "token") == "")
-                        throw new InvalidOperationException("Sign in to Steam before importing.");
-                    string steamId = Field(token, "steamId"), access = Field(token, "token");
-                    if (steamId == "")
-                    {
-                        string[] jwt = access.Split('.');
-                        if (jwt.Length == 3)
-                        {
-                            string part = jwt[1].Replace('-', '+').Replace('_', '/');
-                            part = part.PadRight((part.Length + 3) / 4 * 4, '=');
-                            steamId = Field(Json().DeserializeObject(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part))) as Dictionary<string, object>, "sub");
-                        }
-                    }
-                    // The account ID, from the page or from the token's subject, must be a 64-bit Steam ID.
-                    if (!Regex.IsMatch(steamId, "^7656[0-9]{13}$"))
-                        throw new InvalidOperationException("Steam did not return the signed-in account ID.");
-                    // Network and JSON work stays off the UI thread so Steam and the installer remain responsive.
-                    object[] games = await Task.Run(delegate { return SharedGames(steamId, access); });
-                    if (IsDisposed)
-                        return;
-                    result = new { steamId = steamId, games = games };
-                    Close();
+            Dictionary<string, object> token = Json().DeserializeObject(json) as Dictionary<string, object>;
+            if (token == null || Field(token, "token") == "")
+                throw new InvalidOperationException("Sign in to Steam before importing.");
+            string steamId = Field(token, "steamId"), access = Field(token, "token");
+            if (steamId == "")
+            {
+                string[] jwt = access.Split('.');
+                if (jwt.Length == 3)
+                {
+                    string part = jwt[1].Replace('-', '+').Replace('_', '/');
+                    part = part.PadRight((part.Length + 3) / 4 * 4, '=');
+                    steamId = Field(Json().DeserializeObject(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part))) as Dictionary<string, object>, "sub");
+                }
+            }
+            // The account ID, from the page or from the token's subject, must be a 64-bit Steam ID.
+            if (!Regex.IsMatch(steamId, "^7656[0-9]{13}$"))
+                throw new InvalidOperationException("Steam did not return the signed-in account ID.");
+            // Network and JSON work stays off the UI thread so Steam and the installer remain responsive.
+            object[] games = await Task.Run(delegate { return SharedGames(steamId, access); });
+            if (IsDisposed)
+                return;
+            result = new { steamId = steamId, games = games };
+            Close();
         }
         catch (InvalidOperationException issue)
         {
@@ -170,7 +170,7 @@ internal sealed class SteamFamilyImport : Form
     }
 
     static Dictionary<string, object> Query(string method, string token, params string[] input)
-    {    
+    {
         JavaScriptSerializer json = Json();
         string url = "https://api.steampowered.com/IFamilyGroupsService/" + method + "/v1/?access_token=" +
             Uri.EscapeDataString(token) + "&" + string.Join("&", input);
