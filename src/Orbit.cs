@@ -61,8 +61,8 @@ internal sealed class OrbitStandaloneWindow : Form
     internal OrbitStandaloneWindow(Uri url, string origin, string profile)
     {
         bool startupLaunch = url.Fragment.StartsWith("#desktop=", StringComparison.Ordinal);
-        var page = HttpUtility.ParseQueryString(url.Query);
-        string requestedPage = page["page"];
+        var query = HttpUtility.ParseQueryString(url.Query);
+        string requestedPage = query["page"];
         string pageName = requestedPage == "games" ? "Games Library" :
             requestedPage == "media" ? "Media Library" :
             requestedPage == "friends" ? "Friends" : null;
